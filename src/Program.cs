@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -23,11 +24,11 @@ namespace Installer
 
             if (platform == X86)
             {
-                url = "https://downloads.example/office-plugin/stable/setup.exe";
+                url = ConfigurationManager.AppSettings["DownloadServer"] + "/office-plugin/stable/setup.exe";
             }
             else if (platform == X64)
             {
-                url = "https://downloads.example/office-plugin/stable64/setup.exe";
+                url = ConfigurationManager.AppSettings["DownloadServer"] + "/office-plugin/stable64/setup.exe";
             }
             else
             {
