@@ -69,11 +69,12 @@ namespace Installer
             String filename = "";
             foreach (String segment in segments)
             {
-                filename += segment + " ";
+                filename += segment;
                 if (File.Exists(filename))
                 {
                     break;
                 }
+                filename += " ";
             }
             return new Tuple<string, string>(filename, uninstall_string.Remove(0, filename.Length));
         }
