@@ -70,13 +70,13 @@ namespace Installer
             foreach (String segment in segments)
             {
                 filename += segment;
-                if (File.Exists(filename))
+                if (File.Exists(filename.Trim('"')))
                 {
                     break;
                 }
                 filename += " ";
             }
-            return new Tuple<string, string>(filename, uninstall_string.Remove(0, filename.Length));
+            return new Tuple<string, string>(filename.Trim('"'), uninstall_string.Remove(0, filename.Length));
         }
 
         static void Main(string[] args)
@@ -87,11 +87,14 @@ namespace Installer
                 DownloadInstaller();
                 RemoveLexin();
                 Process.Start(INSTALLER_PATH).WaitForExit();
-                File.Delete(INSTALLER_PATH);
             }
             catch (Exception e)
             {
                 MessageBox.Show(e.ToString());
+            }
+            finally
+            {
+                File.Delete(INSTALLER_PATH);
             }
         }
 
@@ -108,7 +111,7 @@ namespace Installer
 
 
             String uninstall_string = "";
-            foreach (String keyName in key.GetSubKeyNames())
+            foreach (String keyName in key?.GetSubKeyNames() ?? new String[0])
             {
                 RegistryKey subkey = key.OpenSubKey(keyName);
 
@@ -116,7 +119,9 @@ namespace Installer
                 {
                     uninstall_string = subkey.GetValue("UninstallString")?.ToString();
                 }
+                subkey.Close();
             }
+            key?.Close();
 
             if (string.IsNullOrWhiteSpace(uninstall_string))
             {
@@ -124,7 +129,7 @@ namespace Installer
             }
 
             Tuple<String, String> command_args = GetUninstallCommandAndArgs(uninstall_string);
-            Process.Start(command_args.Item1, command_args.Item2 + " /s");
+            Process.Start(command_args.Item1, command_args.Item2 + " /s").WaitForExit();
         }
     }
 }

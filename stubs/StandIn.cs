@@ -1,14 +1,18 @@
 // Stand-in for the plug-in's installer (setup.exe) and the VSTO runtime's uninstaller
-// (VSTOInstaller.exe): it only appends its file name and arguments to the file STANDIN_LOG names.
+// (VSTOInstaller.exe): it appends its file name and arguments to the file STANDIN_LOG names, takes
+// half a second as an installer would, then appends its file name and "ended".
 using System;
 using System.IO;
+using System.Threading;
 
 class StandIn
 {
     static void Main(string[] args)
     {
         String name = Path.GetFileName(typeof(StandIn).Assembly.Location);
-        File.AppendAllText(Environment.GetEnvironmentVariable("STANDIN_LOG"),
-            (name + " " + String.Join(" ", args)).TrimEnd() + Environment.NewLine);
+        String log = Environment.GetEnvironmentVariable("STANDIN_LOG");
+        File.AppendAllText(log, (name + " " + String.Join(" ", args)).TrimEnd() + Environment.NewLine);
+        Thread.Sleep(500);
+        File.AppendAllText(log, name + " ended" + Environment.NewLine);
     }
 }
