@@ -51,7 +51,7 @@ namespace Installer
                     .OpenSubKey(@"Software\Microsoft\Office\ClickToRun\Configuration")?.GetValue("Platform")?.ToString();
             }
 
-            for (int version = 10; version < 0x11 && string.IsNullOrWhiteSpace(platform); version += 1)
+            for (int version = 10; version < 17 && string.IsNullOrWhiteSpace(platform); version += 1)
             {
                 platform = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32)
                     .OpenSubKey(@"Software\Microsoft\Office\" + version + ".0\\" + @"Outlook")?.GetValue("Bitness")?.ToString();
