@@ -54,11 +54,11 @@ namespace Installer
             for (int version = 10; version < 17 && string.IsNullOrWhiteSpace(platform); version += 1)
             {
                 platform = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32)
-                    .OpenSubKey(@"Software\Microsoft\Office\" + version + ".0\\" + @"Outlook")?.GetValue("Bitness")?.ToString();
+                    .OpenSubKey(@"Software\Microsoft\Office\" + version + @".0\Outlook")?.GetValue("Bitness")?.ToString();
                 if (string.IsNullOrWhiteSpace(platform))
                 {
                     platform = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)
-                        .OpenSubKey(@"Software\Microsoft\Office\" + version + ".0\\" + @"Outlook")?.GetValue("Bitness")?.ToString();
+                        .OpenSubKey(@"Software\Microsoft\Office\" + version + @".0\Outlook")?.GetValue("Bitness")?.ToString();
                 }
             }
         }
